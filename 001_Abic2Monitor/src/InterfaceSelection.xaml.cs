@@ -39,7 +39,7 @@ namespace Abic2Monitor
 
             try
             {
-                UInt16 nr;
+                UInt32 nr;
                 try
                 {
                     // The four-digit hex form is tried first; if the board throws, the full 64-bit

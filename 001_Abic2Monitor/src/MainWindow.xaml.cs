@@ -522,13 +522,13 @@ namespace Abic2Monitor
 					{
 						if (raw_mode)
 						{
-							if (trace_data.Type == LinMonitor.TraceDataType.HEADER)
+							if (trace_data.Type == LinMonitor.TraceDataType.DATA)
 							{
 								data_collection.Enqueue(string.Format("{0} | {1} | {2:x2}", trace_data.TimestampAsString, ((LinMonitor.TraceDataType)trace_data.Type).ToString().PadRight(16), trace_data.Data ));
 							}
 							else
 							{
-								if (trace_data.Type == LinMonitor.TraceDataType.LENGTH)
+								if (trace_data.Type == LinMonitor.TraceDataType.WAKEUP)
 								{
 									data_collection.Enqueue(string.Format("{0} | {1} | LEN={2}", trace_data.TimestampAsString, ((LinMonitor.TraceDataType)trace_data.Type).ToString().PadRight(16), trace_data.LengthAsString));
 								}

@@ -149,7 +149,7 @@ namespace brabevex
                 switch (msg.m_cmd)
                 {
                     case Command.EVENT_GPIO_INPUT_REPORT:
-                        if (msg.m_error == EventArgs.Errors.NONE)
+                        if (msg.m_error == ErrorCode.OK)
                         {
                             int i;
 
@@ -509,7 +509,7 @@ namespace brabevex
                 get
                 {
                     Board.ReplyMessage reply_msg;
-                    reply_msg = m_board.SendReceiveMessage(Command.SET_GPIO_INPUT_REPORTING, new byte[0], 1);
+                    reply_msg = m_board.SendReceiveMessage(Command.GET_GPIO_INPUT_REPORTING, new byte[0], 1);
 
                     if (reply_msg.m_data[0] == 1)
                         return true;
@@ -714,7 +714,7 @@ namespace brabevex
                 // A reply whose length does not match the stated count is rejected before anything
                 // is cached.
                 if (reply_msg.m_data.Length - 1 != m_allowed_directions.Length)
-                    throw new Exception(String.Format("Reply received from {0} is invalid.", Board.Title));
+                    throw new Exception(String.Format("Reply received from {0} is invalid.", Board.DEVICE_NAME));
 
                 for (int i = 0; i < m_allowed_directions.Length; i++)
                     m_allowed_directions[i] = (AllowedDirection)reply_msg.m_data[i + 1];

@@ -186,7 +186,7 @@ namespace brabevex
                 {
                     Board.ReplyMessage reply_msg;
 
-                    reply_msg = m_board.SendReceiveMessage(Command.GET_LIN_STATUS, new byte[0], 1);
+                    reply_msg = m_board.SendReceiveMessage(Command.GET_LIN_MONITORING, new byte[0], 1);
 
                     if (reply_msg.m_data[0] == 1)
                         return true;
@@ -202,7 +202,7 @@ namespace brabevex
                     else
                         data[0] = 0;
                     
-                    m_board.SendReceiveMessage(Command.SET_LIN_STATUS, data, 0);
+                    m_board.SendReceiveMessage(Command.SET_LIN_MONITORING, data, 0);
                 }
             }
 

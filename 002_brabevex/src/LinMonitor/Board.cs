@@ -585,7 +585,7 @@ namespace brabevex.LinMonitor
 
         void GetInfo(bool check_firmware_version)
         {
-            var cmd = Command.GET_DEVICE_INFO;
+            var cmd = Command.GET_INFO;
             // The reply must be exactly 18 bytes: an 8-byte ASCII board type, major and minor
             // version bytes, then a 64-bit little-endian serial number.
             var reply = SendReceiveMessage(cmd, new byte[0], 8 + 2 + 8);
@@ -702,7 +702,7 @@ namespace brabevex.LinMonitor
                 for (int i = 1; i < buf.Length; i++)
                     buf[i] = data[ofs++];
 
-                var cmd = Command.WRITE_FIRMWARE_FLASH_PAGE;
+                var cmd = Command.WRITE_FLASH_PAGE;
                 SendReceiveMessage(cmd, buf, 0);
             }
         }
@@ -794,7 +794,7 @@ namespace brabevex.LinMonitor
         {
             get
             {
-                var cmd = Command.GET_USER_FRIENDLY_SERIAL_NUMBER;
+                var cmd = Command.GET_BRABEVEX_SNR;
                 var reply = SendReceiveMessage(cmd, new byte[0], 4);
                 
                 return reply.GetData_32(0);
@@ -806,7 +806,7 @@ namespace brabevex.LinMonitor
                 if (value == 0)
                     throw new ArgumentException("The specified serial number is not valid.");
 
-                var cmd = Command.SET_USER_FRIENDLY_SERIAL_NUMBER;
+                var cmd = Command.SET_BRABEVEX_SNR;
                 byte[] data = new byte[4];
                 
                 data[0] = (byte)value;

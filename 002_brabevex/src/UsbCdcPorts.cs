@@ -33,8 +33,12 @@ namespace brabevex
 
                             if (!String.IsNullOrEmpty(friendly_name))
                                 ports.Add(friendly_name);
+
+                            child_key.Close();
                         }
                     }
+
+                    key.Close();
                 }
 
                 return ports;

@@ -577,8 +577,10 @@ namespace brabevex.LinMonitor
         public void Reset()
         {
             // The current frame and all output collected so far are discarded.
+            this.m_sync = null;
             this.m_pid = null;
             this.m_data.Clear();
+            this.m_checksum = 0;
             this.m_parsed_data.Clear();
         }
         /// <summary>

@@ -420,7 +420,7 @@ namespace brabevex.LinMonitor
                 throw new System.IO.IOException("The " + DEVICE_NAME + " has been disconnected.", ex);
             }
 
-            m_bytes_transmitted += (byte)tx_buf.Length;
+            m_bytes_transmitted += (UInt32)tx_buf.Length;
         }
 
         internal ReplyMessage ReceiveMessage(Command cmd)

@@ -97,6 +97,10 @@ namespace Abic2Monitor
 
         private void m_bg_worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A failed search is shown, so that the empty list is not taken for no boards.
+            if (e.Error != null)
+                System.Windows.MessageBox.Show(e.Error.Message, Application.Current.MainWindow.Title + ": Error", MessageBoxButton.OK, MessageBoxImage.Error);
+
             lock (this.m_lock)
             {
                 this.m_cmb_interface.Items.Clear();

@@ -524,17 +524,17 @@ namespace Abic2Monitor
 						{
 							if (trace_data.Type == LinMonitor.TraceDataType.DATA)
 							{
-								data_collection.Enqueue(string.Format("{0} | {1} | {2:x2}", trace_data.TimestampAsString, ((LinMonitor.TraceDataType)trace_data.Type).ToString().PadRight(16), trace_data.Data ));
+								data_collection.Enqueue(string.Format("{0} | {1} | {2:x2}", trace_data.TimestampAsString, trace_data.Type.ToString().PadRight(16), trace_data.Data ));
 							}
 							else
 							{
 								if (trace_data.Type == LinMonitor.TraceDataType.WAKEUP)
 								{
-									data_collection.Enqueue(string.Format("{0} | {1} | LEN={2}", trace_data.TimestampAsString, ((LinMonitor.TraceDataType)trace_data.Type).ToString().PadRight(16), trace_data.LengthAsString));
+									data_collection.Enqueue(string.Format("{0} | {1} | LEN={2}", trace_data.TimestampAsString, trace_data.Type.ToString().PadRight(16), trace_data.LengthAsString));
 								}
 								else
 								{
-									data_collection.Enqueue(string.Format("{0} | {1} |", trace_data.TimestampAsString, ((LinMonitor.TraceDataType)trace_data.Type).ToString().PadRight(16)));
+									data_collection.Enqueue(string.Format("{0} | {1} |", trace_data.TimestampAsString, trace_data.Type.ToString().PadRight(16)));
 								}
 							}
 						}
@@ -607,7 +607,7 @@ namespace Abic2Monitor
 				}
 				else
 				{
-					ShowError(e.Error as Exception);
+					ShowError(e.Error);
 				}
 			}
 

@@ -168,7 +168,7 @@ namespace brabevex.LinMonitor
                 // same port can be opened again.
                 if (m_port != null)
                 {
-                    ((IDisposable)m_port).Dispose();
+                    m_port.Dispose();
                     m_port = null;
                 }
 
@@ -562,10 +562,9 @@ namespace brabevex.LinMonitor
             if (data.Length > 256)
                 throw new ArgumentException("Cannot send a ping with more than 256 bytes.");
 
-            var cmd = Command.PING;
             // The echo must have exactly the sent length, so each byte can be compared with its
             // counterpart.
-            var reply = SendReceiveMessage(cmd, data, data.Length);
+            var reply = SendReceiveMessage(Command.PING, data, data.Length);
 
             // Check whether the device sent back the ping correctly.
             for (int i = 0; i < reply.m_data.Length; i++)
@@ -585,16 +584,15 @@ namespace brabevex.LinMonitor
 
         void GetInfo(bool check_firmware_version)
         {
-            var cmd = Command.GET_INFO;
             // The reply must be exactly 18 bytes: an 8-byte ASCII board type, major and minor
             // version bytes, then a 64-bit little-endian serial number.
-            var reply = SendReceiveMessage(cmd, new byte[0], 8 + 2 + 8);
+            var reply = SendReceiveMessage(Command.GET_INFO, new byte[0], 8 + 2 + 8);
             
             // Board type
             string map_target = reply.GetString(0, 8);
 
             // Board firmware version
-            m_firmware_version = new Version((int)(reply.m_data[8]), (int)(reply.m_data[9]));
+            m_firmware_version = new Version(reply.m_data[8], reply.m_data[9]);
 
             m_device_snr = reply.GetData_64(8 + 2);
 
@@ -629,8 +627,7 @@ namespace brabevex.LinMonitor
 
         void ClearApplicationFirmware()
         {
-            var cmd = Command.CLEAR_APPLICATION_FIRMWARE;
-            SendReceiveMessage(cmd, new byte[0], 0);
+            SendReceiveMessage(Command.CLEAR_APPLICATION_FIRMWARE, new byte[0], 0);
         }
 
         /// <summary>
@@ -702,8 +699,7 @@ namespace brabevex.LinMonitor
                 for (int i = 1; i < buf.Length; i++)
                     buf[i] = data[ofs++];
 
-                var cmd = Command.WRITE_FLASH_PAGE;
-                SendReceiveMessage(cmd, buf, 0);
+                SendReceiveMessage(Command.WRITE_FLASH_PAGE, buf, 0);
             }
         }
 
@@ -747,9 +743,8 @@ namespace brabevex.LinMonitor
 
                 dec.WriteFlashPage(firmware.GetFlashPage(0));
 
-                var cmd = Command.START_APPLICATION_FIRMWARE;
                 // Only sent. No reply is awaited for the switch to the application.
-                dec.SendMessage(cmd, new byte[0]);
+                dec.SendMessage(Command.START_APPLICATION_FIRMWARE, new byte[0]);
             }
             finally
             {
@@ -783,8 +778,7 @@ namespace brabevex.LinMonitor
 
         void Reset()
         {
-            var cmd = Command.RESET;
-            SendReceiveMessage(cmd, new byte[0], 0);
+            SendReceiveMessage(Command.RESET, new byte[0], 0);
         }
 
         /// <summary>
@@ -794,8 +788,7 @@ namespace brabevex.LinMonitor
         {
             get
             {
-                var cmd = Command.GET_BRABEVEX_SNR;
-                var reply = SendReceiveMessage(cmd, new byte[0], 4);
+                var reply = SendReceiveMessage(Command.GET_BRABEVEX_SNR, new byte[0], 4);
                 
                 return reply.GetData_32(0);
             }
@@ -806,7 +799,6 @@ namespace brabevex.LinMonitor
                 if (value == 0)
                     throw new ArgumentException("The specified serial number is not valid.");
 
-                var cmd = Command.SET_BRABEVEX_SNR;
                 byte[] data = new byte[4];
                 
                 data[0] = (byte)value;
@@ -814,7 +806,7 @@ namespace brabevex.LinMonitor
                 data[2] = (byte)(value >> 16);
                 data[3] = (byte)(value >> 24);
 
-                SendReceiveMessage(cmd, data, 0);
+                SendReceiveMessage(Command.SET_BRABEVEX_SNR, data, 0);
             }
         }
 
@@ -825,10 +817,9 @@ namespace brabevex.LinMonitor
         {
             get
             {
-                var cmd = Command.GET_DEVICE_NAME;
                 // GetString stops at the first NUL, so the zero padding written by the setter is
                 // not returned.
-                var reply = SendReceiveMessage(cmd, new byte[0], 17);
+                var reply = SendReceiveMessage(Command.GET_DEVICE_NAME, new byte[0], 17);
                 
                 return reply.GetString();
             }
@@ -839,13 +830,12 @@ namespace brabevex.LinMonitor
                 if (value.Length > 16)
                     throw new ArgumentException("The device name cannot contain more than 16 characters.");
 
-                var cmd = Command.SET_DEVICE_NAME;
                 var data = Encoding.ASCII.GetBytes(value);
 
                 byte[] buffer = new byte[17];    // Pad with 0s
                 data.CopyTo(buffer, 0);
 
-                SendReceiveMessage(cmd, buffer, 0);
+                SendReceiveMessage(Command.SET_DEVICE_NAME, buffer, 0);
             }
         }
 
@@ -853,20 +843,18 @@ namespace brabevex.LinMonitor
         {
             get
             {
-                var cmd = Command.GET_EXTERNAL_VOLTAGES_REPORTING;
-                var reply = SendReceiveMessage(cmd, new byte[0], 2);
+                var reply = SendReceiveMessage(Command.GET_EXTERNAL_VOLTAGES_REPORTING, new byte[0], 2);
 
                 return reply.GetData_16(0);
             }
             set
             {
-                var cmd = Command.SET_EXTERNAL_VOLTAGES_REPORTING;
                 byte[] data = new byte[2];
 
                 data[0] = (byte)(value);
                 data[1] = (byte)(value >> 8);
 
-                SendReceiveMessage(cmd, data, 0);
+                SendReceiveMessage(Command.SET_EXTERNAL_VOLTAGES_REPORTING, data, 0);
             }
         }
 
@@ -906,8 +894,7 @@ namespace brabevex.LinMonitor
             // 70 s reply timeout in ReceiveMessage.
             data[1] = (byte)(time >> 8);
 
-            var cmd = Command.PAUSE;
-            SendReceiveMessage(cmd, data, 0);
+            SendReceiveMessage(Command.PAUSE, data, 0);
         }
 
         /// <summary>
@@ -933,8 +920,7 @@ namespace brabevex.LinMonitor
                 ++m_async_pause_cnt;
             }
 
-            var cmd = Command.PAUSE;
-            SendMessage(cmd, data);
+            SendMessage(Command.PAUSE, data);
         }
 
         /// <summary>

@@ -673,8 +673,8 @@ namespace brabevex.LinMonitor
 
         void WriteFlashPage(byte[] data)
         {
-            if (data.Length != 2054)
-                throw new ArgumentException("Invalid number of data bytes (should be " + 2054 + ").");
+            if (data.Length != Firmware.FLASH_PAGE_SIZE)
+                throw new ArgumentException("Invalid number of data bytes (should be " + Firmware.FLASH_PAGE_SIZE + ").");
 
             int ofs = 0;
 

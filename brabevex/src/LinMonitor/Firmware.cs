@@ -14,7 +14,7 @@ namespace brabevex.LinMonitor
         /// length must be 18 plus a multiple of it, e.g. 18 + 3 * 2054 = 6180 bytes gives three
         /// pages.
         /// </summary>
-        private const int FLASH_PAGE_SIZE = 2054;
+        internal const int FLASH_PAGE_SIZE = 2054;
 
         private const int LENGTH_PRODUCT_ID = 8;
         private const int LENGTH_DATE_TIME = 8;

@@ -47,7 +47,7 @@ namespace brabevex
                                              Timestamp.Hours,
                                              Timestamp.Minutes,
                                              Timestamp.Seconds,
-                                             (Timestamp.Ticks % 10000000)/10); 
+                                             (Timestamp.Ticks % TimeSpan.TicksPerSecond)/10); 
                     }
                 }
 

@@ -458,19 +458,19 @@ namespace brabevex.LinMonitor
                 {
                     while (m_rx_msg.Count > 0)
                     {
-                        var msgs = m_rx_msg[0];
+                        var msg = m_rx_msg[0];
                         m_rx_msg.RemoveAt(0);
 
                         // Replies for other commands are removed and lost. Only the first queued
                         // reply whose command matches is returned.
-                        if (msgs.m_cmd != cmd)
+                        if (msg.m_cmd != cmd)
                         {
                             // Discard this message.
                             continue;
                         }
 
                         // Found correct message.
-                        return msgs;
+                        return msg;
                     }
                 }
             }
@@ -639,16 +639,16 @@ namespace brabevex.LinMonitor
             if (!IsUsbPort(port))
                 throw new ArgumentException("Cannot open this " + DEVICE_NAME + " for clearing the firmware. Either the specified port does not exist or it is not an USB port.");
 
-            Board dec = new Board(port, true);
+            Board board = new Board(port, true);
             try
             {
                 // Only sent, with no wait for a reply. The device is then reopened after the pause
                 // below, and must report the bootloader.
-                dec.SendMessage(Command.START_BOOTLOADER_FIRMWARE, new byte[0]);
+                board.SendMessage(Command.START_BOOTLOADER_FIRMWARE, new byte[0]);
             }
             finally
             {
-                dec.Dispose();
+                board.Dispose();
             }
 
             // The device requires a break before plugging in again (don't know why,
@@ -656,18 +656,18 @@ namespace brabevex.LinMonitor
             // before waiting).
             Thread.Sleep(1000);
 
-            dec = new Board(port, true);
+            board = new Board(port, true);
             try
             {
                 // The reopened device must identify as "BOOTLIN". Otherwise nothing is cleared.
-                if (!dec.m_bootloader_running)
+                if (!board.m_bootloader_running)
                     throw new ArgumentException("Failed to switch " + DEVICE_NAME + " into firmware updating mode.");
 
-                dec.ClearApplicationFirmware();
+                board.ClearApplicationFirmware();
             }
             finally
             {
-                dec.Dispose();
+                board.Dispose();
             }
         }
 
@@ -716,14 +716,14 @@ namespace brabevex.LinMonitor
             if (firmware.ProductId != "LIN")
                 throw new ArgumentException("This firmware cannot be used to update the " + DEVICE_NAME + ".");
 
-            Board dec = new Board(port, true);
+            Board board = new Board(port, true);
             try
             {
-                dec.SendMessage(Command.START_BOOTLOADER_FIRMWARE, new byte[0]);
+                board.SendMessage(Command.START_BOOTLOADER_FIRMWARE, new byte[0]);
             }
             finally
             {
-                dec.Dispose();
+                board.Dispose();
             }
 
             // The LIN analyser requires a break before plugging in again (don't know why,
@@ -731,24 +731,24 @@ namespace brabevex.LinMonitor
             // before waiting).
             Thread.Sleep(1000);
 
-            dec = new Board(port, true);
+            board = new Board(port, true);
             try
             {
-                if (!dec.m_bootloader_running)
+                if (!board.m_bootloader_running)
                     throw new ArgumentException("Failed to switch " + DEVICE_NAME + " into firmware updating mode.");
 
                 // Pages 1 to FlashPageCount-1 are written first and page 0 only after them.
                 for (int i = 1; i < firmware.FlashPageCount; i++)
-                    dec.WriteFlashPage(firmware.GetFlashPage(i));
+                    board.WriteFlashPage(firmware.GetFlashPage(i));
 
-                dec.WriteFlashPage(firmware.GetFlashPage(0));
+                board.WriteFlashPage(firmware.GetFlashPage(0));
 
                 // Only sent. No reply is awaited for the switch to the application.
-                dec.SendMessage(Command.START_APPLICATION_FIRMWARE, new byte[0]);
+                board.SendMessage(Command.START_APPLICATION_FIRMWARE, new byte[0]);
             }
             finally
             {
-                dec.Dispose();
+                board.Dispose();
             }
 
             Thread.Sleep(1000);
